@@ -112,7 +112,7 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>「压缩」可选的全部压缩等级。取值见 <see cref="ArchiveCompressionLevels"/>。</summary>
     public IReadOnlyList<EnumOption<ArchiveCompressionLevel>> AvailableLevels { get; } =
-        new[] { ArchiveCompressionLevel.Fast, ArchiveCompressionLevel.Normal, ArchiveCompressionLevel.Best }
+        new[] { ArchiveCompressionLevel.Fastest, ArchiveCompressionLevel.Normal, ArchiveCompressionLevel.Best }
             .Select(l => new EnumOption<ArchiveCompressionLevel>(l, ArchiveCompressionLevels.DisplayName(l)))
             .ToList();
 
@@ -537,18 +537,18 @@ public partial class MainViewModel : ObservableObject
     /// 当前工作区对应的授权业务。每个模式只计入自己的免费额度。
     /// </summary>
     private WorkOperation CurrentOperation =>
-        IsCreateMode ? WorkOperation.Create
-        : IsConvertMode ? WorkOperation.Convert
-        : IsImageMode ? WorkOperation.Image
+        IsCreateMode ? WorkOperation.Compress
+        : IsConvertMode ? WorkOperation.ConvertDocument
+        : IsImageMode ? WorkOperation.ConvertImage
         : WorkOperation.Extract;
 
     private string IdleHintFor(WorkOperation operation)
     {
         string frontend = operation switch
         {
-            WorkOperation.Create => CreateIdleHint,
-            WorkOperation.Convert => ConvertIdleHint,
-            WorkOperation.Image => ImageIdleHint,
+            WorkOperation.Compress => CreateIdleHint,
+            WorkOperation.ConvertDocument => ConvertIdleHint,
+            WorkOperation.ConvertImage => ImageIdleHint,
             _ => ExtractIdleHint,
         };
         // An unlimited policy gets the bare hint. Otherwise the limit is appended after an
@@ -697,7 +697,7 @@ public partial class MainViewModel : ObservableObject
         try
         {
             var options = new ArchiveCreateOptions(
-                SourcePaths.ToList(), destination, SelectedFormat, SelectedLevel, includeRootFolder: true);
+                SourcePaths.ToList(), destination, SelectedFormat, SelectedLevel, IncludeRootFolder: true);
 
             ArchiveCreateResult result =
                 await _creator.CreateAsync(options, progress, _cts.Token);
@@ -758,7 +758,7 @@ public partial class MainViewModel : ObservableObject
     {
         workload = (0, 0);
         // With no create limit, the sources are not walked at all.
-        if (!_license.Policy.IsLimited(WorkOperation.Create))
+        if (!_license.Policy.IsLimited(WorkOperation.Compress))
         {
             return QuotaCheck.Pass;
         }
@@ -771,7 +771,7 @@ public partial class MainViewModel : ObservableObject
             // 来源在检查时刻已经不存在。额度检查不掩盖真正错误；压缩服务会稍后给出原始异常。
             return QuotaCheck.Pass;
         }
-        return FreeTierGuard.Check(_license.Policy, WorkOperation.Create, workload.FileCount, workload.TotalBytes);
+        return FreeTierGuard.Check(_license.Policy, WorkOperation.Compress, workload.FileCount, workload.TotalBytes);
     }
 
     /// <summary>未显式选择输出位置时，默认输出到「第一项所在目录」，文件名沿用该项名称。</summary>
@@ -1008,7 +1008,7 @@ public partial class MainViewModel : ObservableObject
         // The quota counts every listed file, including ones whose plan cannot convert. Only after
         // this are those filtered out.
         QuotaCheck policy = FreeTierGuard.Check(
-            _license.Policy, WorkOperation.Convert, ConvertItems.Count, EstimateConvertBytes());
+            _license.Policy, WorkOperation.ConvertDocument, ConvertItems.Count, EstimateConvertBytes());
         if (!policy.Allowed)
         {
             StatusText = policy.Reason!;
@@ -1259,7 +1259,7 @@ public partial class MainViewModel : ObservableObject
     private async Task ConvertImagesCoreAsync()
     {
         // Only the image count is checked here. The byte size is passed as 0.
-        QuotaCheck policy = FreeTierGuard.Check(_license.Policy, WorkOperation.Image, ImageItems.Count, 0);
+        QuotaCheck policy = FreeTierGuard.Check(_license.Policy, WorkOperation.ConvertImage, ImageItems.Count, 0);
         if (!policy.Allowed)
         {
             StatusText = policy.Reason!;

@@ -4,12 +4,12 @@ namespace UnZipTool.Core.Models;
 public static class ArchiveCompressionLevels
 {
     /// <summary>
-    /// Any level other than Fast or Maximum shows the standard name.
+    /// Any level other than Fastest or Best shows the standard name.
     /// </summary>
     public static string DisplayName(this ArchiveCompressionLevel level) => level switch
     {
-        ArchiveCompressionLevel.Fast => "快速（体积较大）",
-        ArchiveCompressionLevel.Maximum => "最大（耗时较长）",
+        ArchiveCompressionLevel.Fastest => "快速（体积较大）",
+        ArchiveCompressionLevel.Best => "最大（耗时较长）",
         _ => "标准（推荐）"
     };
 }

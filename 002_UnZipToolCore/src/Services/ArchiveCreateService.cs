@@ -270,19 +270,19 @@ public sealed class ArchiveCreateService : IArchiveCreateService
             ArchiveWriteFormat.Tar => WriterFactory.Open(
                 output,
                 ArchiveType.Tar,
-                new TarWriterOptions(TarCompressionType.None, useZipWriteTimestamps: true)),
+                new TarWriterOptions(TarCompressionType.None, finalizeArchiveOnClose: true)),
             ArchiveWriteFormat.TarGz => WriterFactory.Open(
                 output,
                 ArchiveType.Tar,
-                new TarWriterOptions(TarCompressionType.GZip, useZipWriteTimestamps: true)),
+                new TarWriterOptions(TarCompressionType.GZip, finalizeArchiveOnClose: true)),
             ArchiveWriteFormat.TarBz2 => WriterFactory.Open(
                 output,
                 ArchiveType.Tar,
-                new TarWriterOptions(TarCompressionType.BZip2, useZipWriteTimestamps: true)),
+                new TarWriterOptions(TarCompressionType.BZip2, finalizeArchiveOnClose: true)),
             ArchiveWriteFormat.Gz => WriterFactory.Open(
                 output,
                 ArchiveType.GZip,
-                new GZipWriterOptions { CompressionLevel = MapDeflate(options.Level) }),
+                new GZipWriterOptions { CompressionLevel = (int)MapDeflate(options.Level) }),
             _ => throw new ArgumentOutOfRangeException(nameof(options), options.Format, "不支持的输出格式。"),
         };
     }
@@ -290,8 +290,8 @@ public sealed class ArchiveCreateService : IArchiveCreateService
     private static CompressionLevel MapDeflate(ArchiveCompressionLevel level) =>
         level switch
         {
-            ArchiveCompressionLevel.Fast => CompressionLevel.BestSpeed,
-            ArchiveCompressionLevel.Maximum => CompressionLevel.BestCompression,
+            ArchiveCompressionLevel.Fastest => CompressionLevel.BestSpeed,
+            ArchiveCompressionLevel.Best => CompressionLevel.BestCompression,
             _ => CompressionLevel.Default,
         };
 

@@ -317,6 +317,19 @@ public sealed partial class LibreOfficeConverterEngine : IConverterEngine
         }.FirstOrDefault(File.Exists);
     }
 
+    /// <summary>
+    /// 便携版不写注册表：程序目录旁或「文档」文件夹里的 LibreOfficePortable，先找到的为准。
+    /// </summary>
+    private static string? FromPortablePaths()
+    {
+        const string relative = @"LibreOfficePortable\App\libreoffice\program\soffice.exe";
+        return new[]
+        {
+            Path.Combine(AppContext.BaseDirectory, relative),
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), relative),
+        }.FirstOrDefault(File.Exists);
+    }
+
     private static string? FromPath()
     {
         var path = Environment.GetEnvironmentVariable("PATH");
