@@ -83,7 +83,7 @@ public partial class ActivationWindow : Window
     // 点某个档位 → 生成询价邮件（正文自动带上本机身份码与档位）。
     private void ChoosePlan_Click(object sender, RoutedEventArgs e)
     {
-        // Tag carries the plan Code bound in the DataTemplate. Any other sender or a non-string
+        // Tag carries the plan Id bound in the DataTemplate. Any other sender or a non-string
         // Tag is ignored.
         if (sender is not FrameworkElement { Tag: string code })
         {

@@ -4,6 +4,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using ModernWpf;
+using UnZipTool.Core.Services;
 
 namespace UnZipTool.App;
 
@@ -36,6 +37,10 @@ public partial class App : Application
                 // 写日志是尽力而为，不能反过来把软件搞崩。
             }
         };
+
+        // 恢复上次「手动定位 LibreOffice…」保存的路径；StartupUri 的主窗口在 OnStartup 之后才建，
+        // 它的 DocumentConverter 因而能看到这条路径。
+        ConverterSettings.Load();
 
         // Theme and accent are set before the tokens are merged. This lets ModernWpf derive its
         // hover and pressed shades from the accent colour.
