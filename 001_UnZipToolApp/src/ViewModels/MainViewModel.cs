@@ -821,7 +821,7 @@ public partial class MainViewModel : ObservableObject
                     "。可转换 Word / Excel / PPT / ODF / 图片，" +
                     "目标格式覆盖 PDF、纯文本、网页、RTF、Office 与 ODF 系列。";
             }
-            if (hasLibreOffice)
+            if (!hasLibreOffice)
             {
                 return "转换引擎：" + _converter.CapabilitySummary +
                     "。Word 可转 PDF / txt / html / rtf / docx / doc / odt / xml，" +
