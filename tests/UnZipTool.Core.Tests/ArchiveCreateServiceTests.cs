@@ -39,6 +39,24 @@ public sealed class ArchiveCreateServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task WithoutRootFolderOnlyASoleFolderLosesItsPrefix()
+    {
+        var other = Path.Combine(_dir, "music");
+        Directory.CreateDirectory(other);
+        File.WriteAllText(Path.Combine(other, "b.txt"), "other b");
+        var service = new ArchiveCreateService();
+        var sole = Path.Combine(_dir, "sole.zip");
+        var both = Path.Combine(_dir, "both.zip");
+
+        await service.CreateAsync(new ArchiveCreateOptions([_folder], sole, IncludeRootFolder: false));
+        await service.CreateAsync(new ArchiveCreateOptions([_folder, other], both, IncludeRootFolder: false));
+
+        var archives = new ArchiveService();
+        Assert.Equal(["2024/a.txt", "b.txt"], archives.OpenArchive(sole).Select(e => e.FileName).Order());
+        Assert.Equal(["music/b.txt", "photos/2024/a.txt", "photos/b.txt"], archives.OpenArchive(both).Select(e => e.FileName).Order());
+    }
+
+    [Fact]
     public async Task RefusesInvalidSourcesAndDestinations()
     {
         var service = new ArchiveCreateService();

@@ -190,7 +190,7 @@ public sealed class ArchiveCreateService : IArchiveCreateService
             {
                 var root = new DirectoryInfo(source);
                 var baseName = root.Name;
-                var prefix = options.IncludeRootFolder ? baseName + "/" : string.Empty;
+                var prefix = baseName + "/";
 
                 foreach (var file in EnumerateFilesSafe(root.FullName))
                 {

@@ -26,6 +26,7 @@ public static class ConverterSettings
             if (!File.Exists(path))
             {
                 SofficePath = null;
+                LibreOfficeConverterEngine.ConfiguredPath = null;
                 return null;
             }
 

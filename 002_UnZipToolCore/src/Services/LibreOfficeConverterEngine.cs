@@ -40,8 +40,10 @@ public sealed partial class LibreOfficeConverterEngine : IConverterEngine
     /// </summary>
     private static readonly SemaphoreSlim Gate = new(1, 1);
 
-    /// <summary>启动后轮询输出文件的最长时间。大型 Office 文档首次启动需要相当长。</summary>
-    private static readonly TimeSpan OutputTimeout = TimeSpan.FromMinutes(5);
+    /// <summary>
+    /// 进程退出后轮询输出文件的最长时间。进程已经退出，不会再有新输出，只需等几百毫秒的异步 flush。
+    /// </summary>
+    private static readonly TimeSpan OutputTimeout = TimeSpan.FromSeconds(10);
 
     /// <summary>
     /// 用户在设置里显式指定的 <c>soffice.exe</c> 路径。最可靠的"探测"。
@@ -103,16 +105,22 @@ public sealed partial class LibreOfficeConverterEngine : IConverterEngine
             throw new ArchiveServiceException("输出文件缺少扩展名，无法判断要转成什么格式。");
         }
 
+        // LibreOffice names its output after the source, so it writes into a folder of its own: a
+        // file of that name beside the destination is neither overwritten nor taken as the result.
+        // The folder also holds the per-call profile, and both are deleted when the call ends.
+        string workDirectory = Path.Combine(Path.GetTempPath(), "uzt-lo-" + Guid.NewGuid().ToString("N")[..8]);
+
         // The semaphore is taken after validation, so bad arguments fail at once instead of
         // waiting behind another conversion.
         await Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            await RunLibreOfficeAsync(executable, sourcePath, outputDirectory, targetFormat, cancellationToken).ConfigureAwait(false);
+            Directory.CreateDirectory(workDirectory);
+            await RunLibreOfficeAsync(executable, sourcePath, workDirectory, targetFormat, cancellationToken).ConfigureAwait(false);
 
             // LibreOffice 按「原文件名换扩展名」命名输出，不管 --outdir 指哪里。
             string produced = Path.Combine(
-                outputDirectory,
+                workDirectory,
                 Path.GetFileNameWithoutExtension(sourcePath) + "." + targetFormat);
 
             if (!File.Exists(produced))
@@ -126,14 +134,21 @@ public sealed partial class LibreOfficeConverterEngine : IConverterEngine
             // extension while the destination may not.
             if (!string.Equals(produced, destinationPath, StringComparison.OrdinalIgnoreCase))
             {
-                // overwrite: true replaces an existing destination; note that an existing file at
-                // the produced name is also picked up here.
+                // overwrite: true replaces an existing destination.
                 File.Move(produced, destinationPath, overwrite: true);
             }
         }
         finally
         {
             Gate.Release();
+            try
+            {
+                Directory.Delete(workDirectory, recursive: true);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // 临时目录清理失败不影响转换结果。
+            }
         }
     }
 
@@ -149,7 +164,7 @@ public sealed partial class LibreOfficeConverterEngine : IConverterEngine
         CancellationToken cancellationToken)
     {
         // 独立配置目录：不与用户正在开着的 LibreOffice 共享锁。
-        var profileDir = Path.Combine(Path.GetTempPath(), "uzt-lo-profile", Guid.NewGuid().ToString("N")[..8]);
+        var profileDir = Path.Combine(outputDirectory, "profile");
 
         // Without the shell, the executable runs directly and ArgumentList quotes each argument,
         // so paths with spaces stay whole.

@@ -163,7 +163,7 @@ public sealed class MicrosoftOfficeConverterEngine : IConverterEngine
             // 三个文档集合的 Open 形参个数与顺序各不相同，按各自的顺序传参。
             document = kind switch
             {
-                DocumentKind.Text => Invoke(documents, "Open", sourcePath, true),
+                DocumentKind.Text => Invoke(documents, "Open", sourcePath, false, true),
                 DocumentKind.Spreadsheet => Invoke(documents, "Open", sourcePath, 0, true),
                 DocumentKind.Presentation => Invoke(documents, "Open", sourcePath, -1, 0, 0),
                 _ => null
@@ -192,16 +192,29 @@ public sealed class MicrosoftOfficeConverterEngine : IConverterEngine
         finally
         {
             // The document is closed without saving (false) before Quit, so Office has no pending
-            // changes to prompt about.
+            // changes to prompt about. PowerPoint's Close takes no argument, and one that fails
+            // would leave the presentation open in a user's instance that is not quit below.
             if (document is not null)
             {
-                TryInvoke(document, "Close", false);
+                if (kind == DocumentKind.Presentation)
+                {
+                    TryInvoke(document, "Close");
+                }
+                else
+                {
+                    TryInvoke(document, "Close", false);
+                }
+
                 Release(document);
             }
 
             // Quit and release run even when the open step threw, so an application that started
-            // is always shut down.
-            TryInvoke(application, "Quit");
+            // is always shut down. PowerPoint runs as a single instance: when the user already had
+            // it open, creation attached to that instance, and quitting would close their work.
+            if (kind != DocumentKind.Presentation || preexisting.Count == 0)
+            {
+                TryInvoke(application, "Quit");
+            }
             Release(application);
 
             // Quit()+Marshal.ReleaseComObject 后 Office 进程不一定真的退出，
@@ -305,8 +318,8 @@ public sealed class MicrosoftOfficeConverterEngine : IConverterEngine
             return null;
         }
 
-        // This starts a new Office process on every call, which is why processes are cleaned up by
-        // ID afterwards.
+        // Word and Excel start a new Office process on every call, which is why processes are
+        // cleaned up by ID afterwards; PowerPoint attaches to an instance that is already running.
         var application = Activator.CreateInstance(type);
 
         // 不可见运行，并关掉提示框。PPT 不允许 Visible=false，只能留可见。
@@ -376,7 +389,7 @@ public sealed class MicrosoftOfficeConverterEngine : IConverterEngine
         {
             Invoke(target, name, args);
         }
-        catch (Exception ex) when (ex is TargetInvocationException or MissingMemberException)
+        catch (Exception ex) when (ex is TargetInvocationException or MissingMemberException or COMException)
         {
             // Close/Quit 报错不影响转换结果，已经拿到目标文件了。
         }

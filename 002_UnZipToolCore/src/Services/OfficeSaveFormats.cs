@@ -31,7 +31,7 @@ internal static class OfficeSaveFormats
     {
         [DocumentTargetFormat.Pdf] = 57,   // xlTypePDF
         [DocumentTargetFormat.Csv] = 6,    // xlCSV（本地 ANSI 编码）
-        [DocumentTargetFormat.Txt] = 2,
+        [DocumentTargetFormat.Txt] = -4158, // xlCurrentPlatformText（制表符分隔的纯文本）
         [DocumentTargetFormat.Xlsx] = 51,  // xlOPENXMLWorkbook
         [DocumentTargetFormat.Xls] = 56,   // xlExcel8（Excel 97–2003）
         [DocumentTargetFormat.Ods] = 60,   // xlOpenDocumentSpreadsheet
@@ -45,7 +45,7 @@ internal static class OfficeSaveFormats
         [DocumentTargetFormat.Odp] = 35,   // ppSaveAsOpenDocumentPresentation
         [DocumentTargetFormat.Pptx] = 24,  // ppSaveAsOpenXMLPresentation
         [DocumentTargetFormat.Ppt] = 1,    // ppSaveAsPresentation（老二进制）
-        [DocumentTargetFormat.Rtf] = 5
+        [DocumentTargetFormat.Rtf] = 6     // ppSaveAsRTF
     };
 
     /// <summary>返回 null 表示该文档种类没有到 <paramref name="target"/> 的格式号。</summary>

@@ -152,8 +152,11 @@ internal static class PdfImageWriter
     private static EncodedImage EncodeJpeg(BitmapSource frame)
     {
         // Images with an alpha channel are composited onto white first, because JPEG cannot store
-        // transparency.
-        var source = HasAlpha(frame) ? FlattenOntoWhite(frame) : frame;
+        // transparency. Opaque ones are converted to Bgr24, so a grayscale or CMYK image still
+        // encodes as the three-component JPEG that the /DeviceRGB image dictionary declares.
+        var source = HasAlpha(frame)
+            ? FlattenOntoWhite(frame)
+            : new FormatConvertedBitmap(frame, PixelFormats.Bgr24, null, 0);
 
         var encoder = new JpegBitmapEncoder { QualityLevel = JpegQuality };
         encoder.Frames.Add(BitmapFrame.Create(source));
