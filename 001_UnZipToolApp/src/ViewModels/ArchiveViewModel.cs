@@ -86,9 +86,11 @@ public partial class ArchiveViewModel : ObservableObject
         {
             // Progress<T> already posts to the context it was created on; BeginInvoke also puts
             // the update on the UI thread when that context is absent, and queues it instead of
-            // blocking the worker.
+            // blocking the worker. Being queued twice, a late report can run after the run has
+            // ended; it is dropped then, so it cannot undo the final 100 and status text.
             dispatcher.BeginInvoke(new Action(() =>
             {
+                if (!IsExtracting) return;
                 Progress = percent;
                 StatusText = $"正在解压（{percent:F0}%）…";
             }));

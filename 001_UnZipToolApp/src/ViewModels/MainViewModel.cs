@@ -39,6 +39,9 @@ public partial class MainViewModel : ObservableObject
     [NotifyCanExecuteChangedFor(nameof(ExtractHereCommand))]
     [NotifyCanExecuteChangedFor(nameof(ExtractToDesktopCommand))]
     [NotifyCanExecuteChangedFor(nameof(CancelCommand))]
+    [NotifyCanExecuteChangedFor(nameof(CreateArchiveCommand))]
+    [NotifyCanExecuteChangedFor(nameof(ConvertFilesCommand))]
+    [NotifyCanExecuteChangedFor(nameof(ConvertImagesCommand))]
     private bool _isBusy;
 
     [ObservableProperty]
@@ -432,11 +435,13 @@ public partial class MainViewModel : ObservableObject
 
         Dispatcher dispatcher = Application.Current.Dispatcher;
         // Each report is queued onto the dispatcher, so ProgressValue is always written on the UI
-        // thread.
+        // thread. A report that runs after the task has ended is dropped, so it cannot overwrite
+        // the forced 100.
         var progress = new Progress<double>(percent =>
         {
             dispatcher.BeginInvoke(() =>
             {
+                if (!IsBusy) return;
                 ProgressValue = percent;
                 ProgressText = $"{percent:F0}%";
             });
@@ -689,6 +694,7 @@ public partial class MainViewModel : ObservableObject
         {
             dispatcher.BeginInvoke(() =>
             {
+                if (!IsBusy) return;
                 ProgressValue = percent;
                 ProgressText = $"{percent:F0}%";
             });
@@ -1296,6 +1302,12 @@ public partial class MainViewModel : ObservableObject
         {
             StatusText = "已取消转换。";
             RaiseCompleted(ExtractionResult.Cancelled, "图片转换已取消。");
+        }
+        catch (Exception ex)
+        {
+            // Only the PDF merge lets an error out: one unreadable image fails the whole file.
+            StatusText = "转换失败：" + ex.Message;
+            RaiseCompleted(ExtractionResult.Failed, "图片转换失败：" + ex.Message);
         }
         finally
         {
