@@ -130,8 +130,8 @@ public sealed partial class LibreOfficeConverterEngine : IConverterEngine
                     + "或源文件已损坏。");
             }
 
-            // The comparison ignores case because the produced name always has a lower-case
-            // extension while the destination may not.
+            // The produced file lies in the work folder, so it never equals the destination and is
+            // always moved.
             if (!string.Equals(produced, destinationPath, StringComparison.OrdinalIgnoreCase))
             {
                 // overwrite: true replaces an existing destination.
