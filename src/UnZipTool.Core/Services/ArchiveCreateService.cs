@@ -8,8 +8,6 @@ using SharpCompress.Writers;
 using SharpCompress.Writers.GZip;
 using SharpCompress.Writers.Tar;
 using SharpCompress.Writers.Zip;
-using TarCompressionType = SharpCompress.Common.CompressionType;
-using ZipCompressionMethod = SharpCompress.Common.CompressionType;
 
 namespace UnZipTool.Core.Services;
 
@@ -65,7 +63,7 @@ public sealed class ArchiveCreateService : IArchiveCreateService
         ArgumentNullException.ThrowIfNull(options);
         Validate(options);
 
-        return await Task.Run<ArchiveCreateResult>(() => CreateCore(options, progress, cancellationToken), cancellationToken)
+        return await Task.Run(() => CreateCore(options, progress, cancellationToken), cancellationToken)
             .ConfigureAwait(false);
     }
 
@@ -124,9 +122,7 @@ public sealed class ArchiveCreateService : IArchiveCreateService
     {
         // The workload is measured again on the worker thread because files may have changed since
         // Validate ran; totalBytes feeds the percentage reported while writing.
-        var estimate = new ArchiveCreateService().EstimateWorkload(options.SourcePaths, cancellationToken);
-        var totalEntries = estimate.EntryCount;
-        var totalBytes = estimate.TotalBytes;
+        var (totalEntries, totalBytes) = new ArchiveCreateService().EstimateWorkload(options.SourcePaths, cancellationToken);
         if (totalEntries == 0)
         {
             throw new ArchiveServiceException("所选的文件夹里没有可压缩的文件。");
@@ -222,7 +218,7 @@ public sealed class ArchiveCreateService : IArchiveCreateService
         try
         {
             using var input = File.OpenRead(filePath);
-            writer.Write(entryName, input, (DateTime?)File.GetLastWriteTime(filePath));
+            writer.Write(entryName, input, File.GetLastWriteTime(filePath));
         }
         catch (UnauthorizedAccessException ex)
         {
@@ -263,22 +259,22 @@ public sealed class ArchiveCreateService : IArchiveCreateService
             ArchiveWriteFormat.Zip => WriterFactory.Open(
                 output,
                 ArchiveType.Zip,
-                new ZipWriterOptions(ZipCompressionMethod.Deflate)
+                new ZipWriterOptions(CompressionType.Deflate)
                 {
                     DeflateCompressionLevel = MapDeflate(options.Level),
                 }),
             ArchiveWriteFormat.Tar => WriterFactory.Open(
                 output,
                 ArchiveType.Tar,
-                new TarWriterOptions(TarCompressionType.None, finalizeArchiveOnClose: true)),
+                new TarWriterOptions(CompressionType.None, finalizeArchiveOnClose: true)),
             ArchiveWriteFormat.TarGz => WriterFactory.Open(
                 output,
                 ArchiveType.Tar,
-                new TarWriterOptions(TarCompressionType.GZip, finalizeArchiveOnClose: true)),
+                new TarWriterOptions(CompressionType.GZip, finalizeArchiveOnClose: true)),
             ArchiveWriteFormat.TarBz2 => WriterFactory.Open(
                 output,
                 ArchiveType.Tar,
-                new TarWriterOptions(TarCompressionType.BZip2, finalizeArchiveOnClose: true)),
+                new TarWriterOptions(CompressionType.BZip2, finalizeArchiveOnClose: true)),
             ArchiveWriteFormat.Gz => WriterFactory.Open(
                 output,
                 ArchiveType.GZip,

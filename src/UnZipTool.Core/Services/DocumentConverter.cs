@@ -48,7 +48,6 @@ public sealed class DocumentConverter : IDocumentConverter
 
     /// <summary>
     /// 一个引擎都没有时要告诉用户的话——要列出"补哪个引擎"，而不只是报错。
-    /// 对应任务要求：LibreOffice 未安装时要明确提示安装方式。
     /// </summary>
     public string UnavailableReason
     {
@@ -104,7 +103,6 @@ public sealed class DocumentConverter : IDocumentConverter
         if (engine is null)
         {
             // 没有可用引擎：如实报出来，并带上能用的替代方案。
-            // 对应任务要求："若无引擎给出明确错误"。
             if (!_registry.HasAnyEngine)
             {
                 throw new ArchiveServiceException(UnavailableReason);

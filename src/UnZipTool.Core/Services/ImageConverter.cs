@@ -51,9 +51,7 @@ public sealed class ImageConverter : IImageConverter
             Directory.CreateDirectory(directory);
         }
 
-        BitmapSource frame;
-        bool downscaled;
-        (frame, downscaled) = ApplyResize(LoadFully(source), options.MaxWidth, options.MaxHeight);
+        var (frame, _) = ApplyResize(LoadFully(source), options.MaxWidth, options.MaxHeight);
 
         try
         {
@@ -171,10 +169,9 @@ public sealed class ImageConverter : IImageConverter
     /// <summary>按最长边缩放；宽高都为空则原样返回。</summary>
     private static (BitmapSource Frame, bool Downscaled) ApplyResize(BitmapSource source, int? maxWidth, int? maxHeight)
     {
-        if (maxWidth is null || maxWidth <= 0)
-            if (maxHeight is null || maxHeight <= 0)
-            {
-                return (source, false);
+        if ((maxWidth is null || maxWidth <= 0) && (maxHeight is null || maxHeight <= 0))
+        {
+            return (source, false);
         }
 
         // A missing or non-positive limit counts as ratio 1, so only the bounded side constrains

@@ -32,7 +32,7 @@ namespace UnZipTool.Core.Services;
 /// </code>
 /// </para>
 /// </remarks>
-public sealed partial class LibreOfficeConverterEngine : IConverterEngine
+public sealed class LibreOfficeConverterEngine : IConverterEngine
 {
     /// <summary>
     /// 进程级的转换串行化——见类注释。<b>绝不能是实例字段</b>：两个引擎实例
@@ -204,14 +204,7 @@ public sealed partial class LibreOfficeConverterEngine : IConverterEngine
             }
         });
 
-        try
-        {
-            await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
-        }
-        catch (OperationCanceledException)
-        {
-            throw;
-        }
+        await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
 
         // 退出码不可靠（soffice 常在已生成输出后返回非 0），以输出文件为准。
         await WaitForOutputAsync(outputDirectory, sourcePath, targetFormat, cancellationToken).ConfigureAwait(false);

@@ -104,7 +104,7 @@ public sealed class MicrosoftOfficeConverterEngine : IConverterEngine
                     throw new ArchiveServiceException("Microsoft Office 引擎仅在 Windows 上可用。");
                 }
 
-                ConvertOnStaThread(kind, sourcePath, destinationPath, targetFormat.Value, saveCode.Value);
+                ConvertOnDedicatedThread(kind, sourcePath, destinationPath, targetFormat.Value, saveCode.Value);
             },
                 cancellationToken,
                 TaskCreationOptions.LongRunning,
@@ -133,7 +133,7 @@ public sealed class MicrosoftOfficeConverterEngine : IConverterEngine
     /// 耗时的 Office 操作不会拖住线程池。
     /// </summary>
     [SupportedOSPlatform("windows")]
-    private static void ConvertOnStaThread(
+    private static void ConvertOnDedicatedThread(
         DocumentKind kind,
         string sourcePath,
         string destinationPath,
