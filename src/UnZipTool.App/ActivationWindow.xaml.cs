@@ -25,11 +25,8 @@ public partial class ActivationWindow : Window
     public static readonly DependencyProperty MessageProperty =
         DependencyProperty.Register(nameof(Message), typeof(string), typeof(ActivationWindow), new PropertyMetadata(string.Empty));
 
-    /// <summary>
-    /// This default is the same code point as InfoGlyph below.
-    /// </summary>
     public static readonly DependencyProperty MessageGlyphProperty =
-        DependencyProperty.Register(nameof(MessageGlyph), typeof(string), typeof(ActivationWindow), new PropertyMetadata("\uE946"));
+        DependencyProperty.Register(nameof(MessageGlyph), typeof(string), typeof(ActivationWindow), new PropertyMetadata(InfoGlyph));
 
     /// <summary>
     /// The Info brushes are the defaults, so a message shown before any colours are set falls back

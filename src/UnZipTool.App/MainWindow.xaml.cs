@@ -250,7 +250,7 @@ public partial class MainWindow : Window
         // The path is stored before the engines are refreshed, so the refresh command can see the
         // newly chosen executable.
         ConverterSettings.Save(dialog.FileName, null);
-        ((System.Windows.Input.ICommand)_viewModel.RefreshEnginesCommand).Execute(null);
+        _viewModel.RefreshEnginesCommand.Execute(null);
     }
 
     private void BrowseConvertOutput_Click(object sender, RoutedEventArgs e)

@@ -36,7 +36,7 @@ public partial class ArchiveViewModel : ObservableObject
     [ObservableProperty]
     private string _statusText = "拖拽或选择一个压缩包开始（zip / rar / 7z / tar.gz / tar.bz2 / tar.xz）";
 
-    /// <summary>压缩包内条目列表（解压前由 7-Zip 填充）。</summary>
+    /// <summary>压缩包内条目列表（解压前由 <see cref="LoadArchiveAsync"/> 填充）。</summary>
     public ObservableCollection<ArchiveEntry> Entries { get; } = new();
 
     public ArchiveViewModel(IArchiveService? archiveService = null)
@@ -129,7 +129,7 @@ public partial class ArchiveViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanCancel))]
     private void Cancel() => _cts?.Cancel();
 
-    /// <summary>用 7-Zip 读取压缩包目录并填充到 <see cref="Entries"/> 列表。失败时状态栏给人话。</summary>
+    /// <summary>读取压缩包目录并填充到 <see cref="Entries"/> 列表。失败时状态栏给人话。</summary>
     public async Task LoadArchiveAsync(string path)
     {
         if (IsExtracting || string.IsNullOrWhiteSpace(path))

@@ -236,10 +236,10 @@ public partial class MainViewModel : ObservableObject
             {
                 return "已授权";
             }
-            string version = payload.PlanDisplayName;
-            return string.IsNullOrEmpty(version)
+            string planName = payload.PlanDisplayName;
+            return string.IsNullOrEmpty(planName)
                 ? "已授权：" + payload.Licensee
-                : "已授权：" + payload.Licensee + " · " + version;
+                : "已授权：" + payload.Licensee + " · " + planName;
         }
     }
 
@@ -407,11 +407,11 @@ public partial class MainViewModel : ObservableObject
     {
         // Quota is checked before any folder is created or IsBusy is set, so a refused run leaves
         // no directory and no busy state.
-        QuotaCheck policy = CheckQuota();
-        if (!policy.Allowed)
+        QuotaCheck quota = CheckQuota();
+        if (!quota.Allowed)
         {
-            StatusText = policy.Reason!;
-            RaiseCompleted(ExtractionResult.QuotaExceeded, policy.Reason!);
+            StatusText = quota.Reason;
+            RaiseCompleted(ExtractionResult.QuotaExceeded, quota.Reason);
             return;
         }
 
@@ -549,7 +549,7 @@ public partial class MainViewModel : ObservableObject
 
     private string IdleHintFor(WorkOperation operation)
     {
-        string frontend = operation switch
+        string hint = operation switch
         {
             WorkOperation.Compress => CreateIdleHint,
             WorkOperation.ConvertDocument => ConvertIdleHint,
@@ -560,12 +560,12 @@ public partial class MainViewModel : ObservableObject
         // ideographic space, and the store edition leaves out the activation phrase.
         if (!_license.Policy.IsLimited(operation))
         {
-            return frontend;
+            return hint;
         }
         string limit = _license.Policy.DescribeOperation(operation);
         return ProductEdition.Current.IsStoreEdition
-            ? frontend + "\u3000（免费版" + limit + "）"
-            : frontend + "\u3000（免费版" + limit + "，激活后解除）";
+            ? hint + "\u3000（免费版" + limit + "）"
+            : hint + "\u3000（免费版" + limit + "，激活后解除）";
     }
 
     public string ProgressVerb =>
@@ -676,11 +676,11 @@ public partial class MainViewModel : ObservableObject
     {
         // 压缩前先把目标路径取一份快照，忙碌期间用户改界面参数不会串到本次任务。
         string destination = DestinationPath!;
-        QuotaCheck policy = CheckCreateQuota(out (int FileCount, long TotalBytes) workload);
-        if (!policy.Allowed)
+        QuotaCheck quota = CheckCreateQuota(out (int FileCount, long TotalBytes) workload);
+        if (!quota.Allowed)
         {
-            StatusText = policy.Reason!;
-            RaiseCompleted(ExtractionResult.QuotaExceeded, policy.Reason!);
+            StatusText = quota.Reason;
+            RaiseCompleted(ExtractionResult.QuotaExceeded, quota.Reason);
             return;
         }
 
@@ -818,7 +818,7 @@ public partial class MainViewModel : ObservableObject
             {
                 return _converter.UnavailableReason;
             }
-            System.Collections.Generic.IReadOnlyList<ConverterEngine> engines = _converter.AvailableEngineKinds;
+            IReadOnlyList<ConverterEngine> engines = _converter.AvailableEngineKinds;
             bool hasNative = engines.Contains(ConverterEngine.Native);
             bool hasLibreOffice = engines.Contains(ConverterEngine.LibreOffice);
             if (hasNative && hasLibreOffice)
@@ -851,7 +851,7 @@ public partial class MainViewModel : ObservableObject
     /// <summary>
     /// 「转换格式」下拉框当前选中的目标，与 <see cref="ConvertTarget"/> 双向对应。
     /// </summary>
-    public UnZipTool.Core.Models.DocumentTarget? SelectedConvertTarget
+    public DocumentTarget? SelectedConvertTarget
     {
         get => AvailableConvertTargets.FirstOrDefault(t => t.Format == ConvertTarget);
         set
@@ -1013,12 +1013,12 @@ public partial class MainViewModel : ObservableObject
     {
         // The quota counts every listed file, including ones whose plan cannot convert. Only after
         // this are those filtered out.
-        QuotaCheck policy = FreeTierGuard.Check(
+        QuotaCheck quota = FreeTierGuard.Check(
             _license.Policy, WorkOperation.ConvertDocument, ConvertItems.Count, EstimateConvertBytes());
-        if (!policy.Allowed)
+        if (!quota.Allowed)
         {
-            StatusText = policy.Reason!;
-            RaiseCompleted(ExtractionResult.QuotaExceeded, policy.Reason!);
+            StatusText = quota.Reason;
+            RaiseCompleted(ExtractionResult.QuotaExceeded, quota.Reason);
             return;
         }
 
@@ -1265,11 +1265,11 @@ public partial class MainViewModel : ObservableObject
     private async Task ConvertImagesCoreAsync()
     {
         // Only the image count is checked here. The byte size is passed as 0.
-        QuotaCheck policy = FreeTierGuard.Check(_license.Policy, WorkOperation.ConvertImage, ImageItems.Count, 0);
-        if (!policy.Allowed)
+        QuotaCheck quota = FreeTierGuard.Check(_license.Policy, WorkOperation.ConvertImage, ImageItems.Count, 0);
+        if (!quota.Allowed)
         {
-            StatusText = policy.Reason!;
-            RaiseCompleted(ExtractionResult.QuotaExceeded, policy.Reason!);
+            StatusText = quota.Reason;
+            RaiseCompleted(ExtractionResult.QuotaExceeded, quota.Reason);
             return;
         }
 
@@ -1426,22 +1426,22 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private QuotaCheck CheckQuota()
     {
-        long realSize = 0;
+        long archiveBytes = 0;
         try
         {
             // A missing or unreadable archive counts as size 0, and the decision is then left to
             // FreeTierGuard with the loaded entries.
             if (!string.IsNullOrWhiteSpace(ArchiveFilePath) && File.Exists(ArchiveFilePath))
             {
-                realSize = new FileInfo(ArchiveFilePath!).Length;
+                archiveBytes = new FileInfo(ArchiveFilePath!).Length;
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            realSize = 0;
+            archiveBytes = 0;
         }
 
-        return FreeTierGuard.Check(_license.Policy, realSize, Entries);
+        return FreeTierGuard.Check(_license.Policy, archiveBytes, Entries);
     }
 
     /// <summary>
